@@ -196,7 +196,7 @@ public static class BrightnessService
                 if (monitor == IntPtr.Zero || !GetNumberOfPhysicalMonitorsFromHMONITOR(monitor, out uint count) || count == 0)
                     continue;
 
-                var physical = new PhysicalMonitor[(int)count];
+                var physical = new PhysicalMonitor[count];
                 if (GetPhysicalMonitorsFromHMONITOR(monitor, count, physical))
                     groups.Add(new MonitorGroup(screen.DeviceName, physical));
             }

@@ -256,8 +256,7 @@ public partial class ToolsWindow : Window
 
     private void CopySnippet_Click(object sender, RoutedEventArgs e)
     {
-        var content = SnippetContentBox.Text;
-        if (_store.CopyToClipboard(content))
+        if (_store.CopyToClipboard(SnippetContentBox.Text))
         {
             SetStatus("Snippet copied to clipboard");
         }
